@@ -271,7 +271,7 @@ namespace SelneVel
         // MAX_PATH'i aş
         private static string UzunYol(string p)
         {
-            if (p.StartsWith(@"\\?\")) return p;
+            if (Path.DirectorySeparatorChar != '\\' || p.StartsWith(@"\\?\")) return p;
             p = Path.GetFullPath(p);
             // Example: "\\box\share\x" becomes "\\?\UNC\box\share\x", and "C:\x" becomes
             // "\\?\C:\x".

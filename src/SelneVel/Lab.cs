@@ -461,7 +461,7 @@ namespace SelneVel
             foreach (string f in Directory.GetFiles(y, "*", SearchOption.AllDirectories))
             {
                 string rel = f.Substring(y.TrimEnd('\\').Length + 1);
-                if (rel.StartsWith("veri\\", StringComparison.OrdinalIgnoreCase) || rel.Equals("surum.json", StringComparison.OrdinalIgnoreCase) || rel.EndsWith(".indiriliyor", StringComparison.OrdinalIgnoreCase)) continue;
+                if (rel.StartsWith("veri" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || rel.Equals("surum.json", StringComparison.OrdinalIgnoreCase) || rel.EndsWith(".indiriliyor", StringComparison.OrdinalIgnoreCase)) continue;
                 liste.Add(new KeyValuePair<string, string>(rel, f));
             }
             Surum yeni = Yayinla(t, liste, "yerel");
@@ -535,7 +535,7 @@ namespace SelneVel
                 else File.Move(yol, hedef);
                 List<FileInfo> eskiler = new List<FileInfo>(new DirectoryInfo(klasor).GetFiles("*" + Path.GetExtension(yol)));
                 eskiler.Sort((a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
-                for (int i = 0; i < eskiler.Count; i++) try { eskiler[i].Delete(); } catch { }
+                for (int i = 5; i < eskiler.Count; i++) try { eskiler[i].Delete(); } catch { }
             }
             catch { File.Delete(yol); }
         }
@@ -592,7 +592,7 @@ namespace SelneVel
             if (string.IsNullOrEmpty(kok) || string.IsNullOrEmpty(rel)) return null;
             try
             {
-                string k = Path.GetFullPath(kok).TrimEnd('\\') + "\\";
+                string k = Path.GetFullPath(kok).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string tam = Path.GetFullPath(Path.Combine(kok, rel));
                 return tam.StartsWith(k, StringComparison.OrdinalIgnoreCase) ? tam : null;
             }
@@ -716,7 +716,7 @@ namespace SelneVel
             if (exe == null) return null;
             string kok = Path.GetFullPath(Path.GetDirectoryName(exe)); if (string.IsNullOrEmpty(rel)) rel = t.Exe;
             string tam = Path.GetFullPath(Path.Combine(kok, rel.Replace('/', '\\')));
-            if (!tam.StartsWith(kok + "\\", StringComparison.OrdinalIgnoreCase)) return null;   // ../ kaçışı engelli
+            if (!tam.StartsWith(kok + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;   // ../ kaçışı engelli
             return File.Exists(tam) ? tam : null;
         }
 
