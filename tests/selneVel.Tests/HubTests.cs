@@ -27,5 +27,17 @@ namespace SelneVel.Tests
                 Assert.Equal(403, Hub.Istek(hub.Port, "GET", "/api/durum", null, "http://baska.ornek").Durum);
             }
         }
+
+        [Fact]
+        public void RootServesTheEmbeddedPage()
+        {
+            using (var hub = new Hub(Hub.ExeKopyasi(), Hub.Gecici(), "--nas=" + Hub.Gecici()))
+            {
+                var sayfa = hub.Get("/");
+                Assert.Equal(200, sayfa.Durum);
+                Assert.Contains("/api/katalog", sayfa.Metin);
+                Assert.DoesNotContain("Arayuz dosyasi bulunamadi", sayfa.Metin);
+            }
+        }
     }
 }
