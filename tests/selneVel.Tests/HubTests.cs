@@ -39,5 +39,37 @@ namespace SelneVel.Tests
                 Assert.DoesNotContain("Arayuz dosyasi bulunamadi", sayfa.Metin);
             }
         }
+
+        [Fact]
+        public void WebAppFilesAreServedUnderItsFolderOnly()
+        {
+            string nas = Hub.Nas(Katalog);
+            string paket = Path.Combine(nas, "Uygulamalar", "Pano");
+            Hub.Yaz(Path.Combine(paket, "index.html"), "<p>pano</p>");
+            Hub.Yaz(Path.Combine(paket, "js", "uyg.js"), "var x;");
+            Hub.Yaz(Path.Combine(nas, "Uygulamalar", "gizli.txt"), "GIZLI-ICERIK");
+            using (var hub = new Hub(Hub.ExeKopyasi(), Hub.Gecici(), "--nas=" + nas))
+            {
+                Assert.Equal(301, hub.Get("/u/pano").Durum);
+                Assert.Equal("<p>pano</p>", hub.Get("/u/pano/").Metin);
+                var js = hub.Get("/u/pano/js/uyg.js");
+                Assert.Equal("var x;", js.Metin);
+                string kacis = HamIstek(hub.Port, "/u/pano/js/../../gizli.txt");
+                Assert.DoesNotContain("GIZLI-ICERIK", kacis);
+                Assert.StartsWith("HTTP/1.1 301", kacis);
+            }
+        }
+
+        /// <summary>Sends the path as written, without the client's own ../ folding.</summary>
+        private static string HamIstek(int port, string yol)
+        {
+            using (var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+            using (var akis = tcp.GetStream())
+            {
+                byte[] istek = System.Text.Encoding.ASCII.GetBytes("GET " + yol + " HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nConnection: close\r\n\r\n");
+                akis.Write(istek, 0, istek.Length);
+                return new StreamReader(akis).ReadToEnd();
+            }
+        }
     }
 }
