@@ -253,7 +253,9 @@ namespace SelneVel
 
             try
             {
-                Process.Start(new ProcessStartInfo(adres) { UseShellExecute = true });
+                // Mono's shell execute does not hand an address to xdg-open, so off Windows it is
+                // called by name; the quotes keep "#kur" in the argument.
+                Process.Start(Path.DirectorySeparatorChar == '\\' ? new ProcessStartInfo(adres) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + adres + "\""));
             }
             catch (Exception ex)
             {
