@@ -85,5 +85,36 @@ namespace SelneVel.Tests
             Assert.False(Directory.Exists(Path.Combine(nas, "Uygulamalar", "Notlar", "veri")));
             Assert.False(File.Exists(Path.Combine(kok, "norvolorLab.eski.exe")));
         }
+
+        [Fact]
+        public void WebMirrorReceivesCatalogAndVersionsOnlyWhenItExists()
+        {
+            string nas = Hub.Nas(NotlarKatalogu(NotlarKaynagi()));
+            string ayna = Hub.Gecici();
+            File.WriteAllText(Path.Combine(nas, "web.yol"), ayna + "\n");
+            string exe = Hub.ExeKopyasi(), home = Hub.Gecici();
+            Hub.Calistir(exe, home, "--esitle", "--nas=" + nas);
+            Assert.Equal(File.ReadAllText(Path.Combine(nas, "uygulamalar.json")), File.ReadAllText(Path.Combine(ayna, "uygulamalar.json")));
+            Assert.Equal(File.ReadAllText(Path.Combine(nas, "Uygulamalar", "Notlar", "surum.json")), File.ReadAllText(Path.Combine(ayna, "Uygulamalar", "Notlar", "surum.json")));
+
+            string eksik = Path.Combine(Hub.Gecici(), "yok");
+            File.WriteAllText(Path.Combine(nas, "web.yol"), eksik);
+            Hub.Calistir(exe, home, "--esitle", "--nas=" + nas);
+            Assert.False(Directory.Exists(eksik));
+        }
+
+        [Fact]
+        public void InstalledCopyListsItsOwnCatalogWithoutTheNas()
+        {
+            string nas = Hub.Nas("{\"kategoriler\":[{\"id\":\"a\",\"ad\":\"A\"}],\"uygulamalar\":[{\"id\":\"notlar\",\"ad\":\"Notlar\",\"kategori\":\"a\",\"tur\":\"exe\",\"exe\":\"Notlar.exe\"}]}");
+            string home = Hub.Gecici(), kok = Path.Combine(Hub.Gecici(), "kurulum");
+            Hub.Calistir(Hub.ExeKopyasi(), home, "--kur-hedef=" + kok, "--kisayolsuz", "--nas=" + nas);
+            File.Delete(Path.Combine(nas, ".nas"));
+            using (var hub = new Hub(Path.Combine(kok, "norvolorLab.exe"), home, "--kisayolsuz", "--nas=" + nas))
+            {
+                Assert.Null(hub.GetJson("/api/durum")["nas"]);
+                Assert.Contains("\"id\":\"notlar\"", hub.Get("/api/katalog").Metin);
+            }
+        }
     }
 }
