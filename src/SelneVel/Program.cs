@@ -186,6 +186,8 @@ namespace SelneVel
                         AddLog("bilgi", "Port " + ilkPort + " mesgul, " + aday + " kullaniliyor.");
                 }
                 catch (HttpListenerException) { continue; }
+                // Mono reports a busy port as a SocketException.
+                catch (System.Net.Sockets.SocketException) { continue; }
                 catch (ObjectDisposedException) { continue; }
                 // This is reached only after Start succeeded. Failed binds continue the loop.
                 break;

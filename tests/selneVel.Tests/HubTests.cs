@@ -71,5 +71,33 @@ namespace SelneVel.Tests
                 return new StreamReader(akis).ReadToEnd();
             }
         }
+
+        [Fact]
+        public void BrowserFlagOpensTheSystemBrowserAtTheInstallPanelInSetupMode()
+        {
+            string home = Hub.Gecici();
+            using (var hub = new Hub(Hub.ExeKopyasi(), home, "--browser", "--kur", "--nas=" + Hub.Nas(Katalog)))
+            {
+                string kayit = Path.Combine(home, "tarayici.txt");
+                Hub.Bekle(() => File.Exists(kayit), 20);
+                Assert.Equal("http://127.0.0.1:" + hub.Port + "/#kur", File.ReadAllText(kayit).Trim());
+            }
+        }
+
+        [Fact]
+        public void BusyDefaultPortMovesTheHubToTheNextOne()
+        {
+            var dolu = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8700);
+            try { dolu.Start(); } catch (System.Net.Sockets.SocketException) { /* already taken by another program */ }
+            try
+            {
+                using (var hub = new Hub(Hub.ExeKopyasi(), Hub.Gecici(), "--yokla", "--nas=" + Hub.Nas(Katalog)))
+                {
+                    Assert.InRange(hub.Port, 8701, 8739);
+                    Assert.Contains("Port 8700 mesgul", hub.Cikti);
+                }
+            }
+            finally { dolu.Stop(); }
+        }
     }
 }

@@ -108,11 +108,14 @@ namespace SelneVel.Tests
             string klasor = Path.Combine(nas, "Uygulamalar", "Notlar");
             Betik(Path.Combine(klasor, "notlar.exe"), "echo acildi > \"$(dirname \"$0\")/acildi.txt\"");
             Hub.Yaz(Path.Combine(nas, "Uygulamalar", "Pano", "index.html"), "<p>pano</p>");
-            using (var hub = new Hub(Hub.ExeKopyasi(), Hub.Gecici(), "--nas=" + nas))
+            string home = Hub.Gecici();
+            using (var hub = new Hub(Hub.ExeKopyasi(), home, "--nas=" + nas))
             {
                 Assert.Contains("basladi", hub.Post("/api/uyg/ac", "{\"id\":\"notlar\"}").Metin);
                 Hub.Bekle(() => File.Exists(Path.Combine(klasor, "acildi.txt")), 10);
                 Assert.Contains("basladi", hub.Post("/api/uyg/ac", "{\"id\":\"pano\"}").Metin);
+                Hub.Bekle(() => File.Exists(Path.Combine(home, "tarayici.txt")), 10);
+                Assert.Equal("http://127.0.0.1:" + hub.Port + "/u/pano/", File.ReadAllText(Path.Combine(home, "tarayici.txt")).Trim());
                 Assert.Equal("Bilinmeyen uygulama", Hata(hub.Post("/api/uyg/ac", "{\"id\":\"yok\"}")));
                 Assert.Contains("başlatılabilir bir uygulama değil", Hata(hub.Post("/api/uyg/ac", "{\"id\":\"belge\"}")));
             }
