@@ -700,8 +700,7 @@ namespace SelneVel
             string[] adaylar = { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\Edge\Application\msedge.exe"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft\Edge\Application\msedge.exe") };
             foreach (string den in adaylar)
                 if (File.Exists(den)) { edge = den; break; }
-            // Mono'nun kabuk başlatması adresi xdg-open'a vermez: Windows dışında xdg-open adıyla çağrılır
-            if (edge == null) { Process.Start(Path.DirectorySeparatorChar == '\\' ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + url + "\"")); return "basladi"; }
+            if (edge == null) { Kabuk.TarayiciAc(url); return "basladi"; }
             string veri = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"selneVel\web\" + t.Id);
             Directory.CreateDirectory(veri);
             ProcessStartInfo bi = new ProcessStartInfo(edge, "--app=\"" + url + "\" --user-data-dir=\"" + veri + "\" --no-first-run --no-default-browser-check") { UseShellExecute = false };

@@ -255,9 +255,7 @@ namespace SelneVel
 
             try
             {
-                // Mono's shell execute does not hand an address to xdg-open, so off Windows it is
-                // called by name; the quotes keep "#kur" in the argument.
-                Process.Start(Path.DirectorySeparatorChar == '\\' ? new ProcessStartInfo(adres) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + adres + "\""));
+                Kabuk.TarayiciAc(adres);
             }
             catch (Exception ex)
             {

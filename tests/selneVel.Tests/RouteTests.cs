@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -13,12 +12,6 @@ namespace SelneVel.Tests
             + "{\"id\":\"notlar\",\"ad\":\"Notlar\",\"tur\":\"exe\",\"exe\":\"notlar.exe\"},"
             + "{\"id\":\"pano\",\"ad\":\"Pano\",\"tur\":\"web\",\"exe\":\"index.html\"},"
             + "{\"id\":\"belge\",\"ad\":\"Belge\",\"tur\":\"baglanti\",\"url\":\"https://example.org/\"}]}";
-
-        private static void Betik(string yol, string govde)
-        {
-            Hub.Yaz(yol, "#!/bin/sh\n" + govde + "\n");
-            using (Process p = Process.Start("chmod", "+x \"" + yol + "\"")) p.WaitForExit();
-        }
 
         private static string Hata(Hub.Yanit y)
         {
@@ -106,7 +99,7 @@ namespace SelneVel.Tests
         {
             string nas = Hub.Nas(Katalog);
             string klasor = Path.Combine(nas, "Uygulamalar", "Notlar");
-            Betik(Path.Combine(klasor, "notlar.exe"), "echo acildi > \"$(dirname \"$0\")/acildi.txt\"");
+            Hub.Betik(Path.Combine(klasor, "notlar.exe"), "echo acildi > \"$(dirname \"$0\")/acildi.txt\"");
             Hub.Yaz(Path.Combine(nas, "Uygulamalar", "Pano", "index.html"), "<p>pano</p>");
             string home = Hub.Gecici();
             using (var hub = new Hub(Hub.ExeKopyasi(), home, "--nas=" + nas))

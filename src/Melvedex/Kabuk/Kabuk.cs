@@ -137,6 +137,15 @@ namespace Melvedex.Kabuk
             }
         }
 
+        // Adresi sistem tarayıcısında açar. Mono'nun kabuk başlatması adresi xdg-open'a vermez,
+        // bu yüzden Windows dışında xdg-open adıyla çağrılır; tırnaklar "#kur" gibi parçaları korur.
+        public static void TarayiciAc(string adres)
+        {
+            System.Diagnostics.Process.Start(Path.DirectorySeparatorChar == '\\'
+                ? new System.Diagnostics.ProcessStartInfo(adres) { UseShellExecute = true }
+                : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + adres + "\""));
+        }
+
         public static bool WebView2Kurulu()
         {
             string[] kok = { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) };

@@ -132,7 +132,7 @@ namespace Melvedex.Kabuk
                     if (uri.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                         uri.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true });
+                        Kabuk.TarayiciAc(uri);
                     }
                 }
                 catch (Exception ex) { Kabuk.HataYaz("Yeni pencere acilamadi", ex); }
