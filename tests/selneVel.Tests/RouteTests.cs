@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace SelneVel.Tests
@@ -142,6 +144,30 @@ namespace SelneVel.Tests
                 Assert.Equal(200, hub.Post("/api/esitle", "{}").Durum);
                 Hub.Bekle(() => hub.Get("/api/katalog").Metin.Contains("\"durum\":\"nasta\""), 20);
                 Assert.True(File.Exists(Path.Combine(nas, "Uygulamalar", "Yeni", "yeni.exe")));
+            }
+        }
+
+        [Fact]
+        public void CraftUpdateRunsTheScriptThroughPowerShellOneAtATime()
+        {
+            // Under Mono the hub's "D:\\Craft\\arac\\craft.ps1" is a file of that literal name in its working folder.
+            // MONO_IOMAP would turn the backslashes into folders here, so mv gives the name.
+            string exe = Hub.ExeKopyasi(), klasor = Path.GetDirectoryName(exe);
+            File.WriteAllText(Path.Combine(klasor, "craft.ps1"), "\"guncellendi $args\"\n[Console]::Error.WriteLine('uyari')\nStart-Sleep -Seconds 2\nexit 3\n");
+            using (Process p = Process.Start(new ProcessStartInfo("mv", "craft.ps1 \"D:\\Craft\\arac\\craft.ps1\"") { WorkingDirectory = klasor, UseShellExecute = false })) p.WaitForExit();
+            using (var hub = new Hub(exe, Hub.Gecici(), "--nas=" + Hub.Nas(Katalog)))
+            {
+                Assert.Equal(true, hub.GetJson("/api/durum")["craftAraci"]);
+                Hub.Yanit y = hub.Post("/api/craft/guncelle", "{\"ad\":\"*\"}");
+                Assert.Equal(200, y.Durum);
+                Assert.Contains("\"basladi\":\"-Tumu\"", y.Metin);
+                Assert.Equal("Zaten bir guncelleme suruyor.", Hata(hub.Post("/api/craft/guncelle", "{\"ad\":\"*\"}")));
+                Hub.Bekle(() => hub.Get("/api/log").Metin.Contains("Craft guncelleme bitti (cikis 3)"), 60);
+                // Each line is "time<TAB>kind<TAB>text".
+                var satirlar = ((ArrayList)hub.GetJson("/api/log")["satirlar"]).Cast<string>().Select(l => l.Substring(l.IndexOf('\t') + 1)).ToList();
+                Assert.Contains("bilgi\tguncellendi guncelle -Tumu", satirlar);
+                Assert.Contains("hata\tuyari", satirlar);
+                Assert.Contains("hata\tCraft guncelleme bitti (cikis 3)", satirlar);
             }
         }
 
