@@ -285,8 +285,9 @@ namespace SelneVel
             var hata = 0;
 
             d.Durum = "taraniyor"; d.Mesaj = "Taranıyor…"; d.Ilerleme = -1;
-            var esleme = Tara(yerel, t, ref hata);
-            var eski = Tara(nas, t, ref hata);
+            var okunamayan = new List<string>();
+            var esleme = Tara(yerel, t, okunamayan, ref hata);
+            var eski = Tara(nas, t, okunamayan, ref hata);
             // Tabanda çok kayıt varken bir tarafta hiç dosya görünmüyorsa her şeyi
             // silinmiş saymamak için durulur; yalnız dosyalar sayılır.
             int yerelDosya = 0, nasDosya = 0;
@@ -325,6 +326,9 @@ namespace SelneVel
                 esleme.TryGetValue(rel, out ez);
                 eski.TryGetValue(rel, out en);
                 taban.TryGetValue(rel, out one);
+                // Under a folder that could not be listed on either side nothing is known, so the
+                // path keeps its base entry and is compared again on the next pass.
+                if (okunamayan.Exists(p => rel.StartsWith(p, StringComparison.OrdinalIgnoreCase))) { if (one != null) yeniTaban[rel] = one; continue; }
                 // With neither side present, a base entry recorded as a folder still counts as a
                 // folder. No list receives it, so it drops out of the new base instead of being
                 // treated as a deleted file.
@@ -409,8 +413,8 @@ namespace SelneVel
             Action<long> ilerle = delegate(long n2) { d.Ilerleme = toplam > 0 ? (int)Math.Min(100, (biten + n2) * 100 / toplam) : 100; };
 
             // klasörler önce oluşturulur
-            foreach (var rel in klasor_esleme) { KlasorOlustur(Path.Combine(yerel, rel), Path.Combine(nas, rel), esleme[rel]); yeniTaban[rel] = new SyncItem { Klasor = true }; }
-            foreach (var rel in klasor_eski) { KlasorOlustur(Path.Combine(nas, rel), Path.Combine(yerel, rel), eski[rel]); yeniTaban[rel] = new SyncItem { Klasor = true }; }
+            foreach (var rel in klasor_esleme) if (KlasorOlustur(Path.Combine(yerel, rel), Path.Combine(nas, rel), esleme[rel])) yeniTaban[rel] = new SyncItem { Klasor = true };
+            foreach (var rel in klasor_eski) if (KlasorOlustur(Path.Combine(nas, rel), Path.Combine(yerel, rel), eski[rel])) yeniTaban[rel] = new SyncItem { Klasor = true };
 
             Func<string, string, string, SyncItem, string, bool> kopyala = delegate(string rel, string kaynakKok, string hedefKok, SyncItem o, string cakismaTaraf)
             {
@@ -504,7 +508,8 @@ namespace SelneVel
         }
 
         // Klasör ağacını gezer; hariç tutulanlar atlanır. Okunamayan dosya/klasör hata sayılır.
-        private static Dictionary<string, SyncItem> Tara(string kok, KlasorTanim t, ref int hata)
+        // Okunamayan klasörün yol öneki okunamayan listesine eklenir.
+        private static Dictionary<string, SyncItem> Tara(string kok, KlasorTanim t, List<string> okunamayan, ref int hata)
         {
             var r = new Dictionary<string, SyncItem>(StringComparer.OrdinalIgnoreCase);
             var yigin = new Stack<KeyValuePair<DirectoryInfo, string>>();
@@ -516,7 +521,7 @@ namespace SelneVel
                 // Copying into a list makes enumeration errors surface inside this try. The
                 // unreadable folder is skipped and its contents are not compared.
                 try { girdiler = new List<FileSystemInfo>(a.Key.EnumerateFileSystemInfos()); }
-                catch (Exception e) { hata++; Lab.Gunluk("hata", "Okunamadi: " + a.Key.FullName + " (" + e.Message + ")"); continue; }
+                catch (Exception e) { hata++; okunamayan.Add(a.Value.Length == 0 ? "" : a.Value + "\\"); Lab.Gunluk("hata", "Okunamadi: " + a.Key.FullName + " (" + e.Message + ")"); continue; }
                 foreach (FileSystemInfo f in girdiler)
                 {
                     string rel = a.Value.Length == 0 ? f.Name : a.Value + "\\" + f.Name;
@@ -563,17 +568,18 @@ namespace SelneVel
             return a.Boyut == b.Boyut && Math.Abs(a.Tarih - b.Tarih) <= Tol;
         }
 
-        private static void KlasorOlustur(string kaynak, string hedef, SyncItem o)
+        private static bool KlasorOlustur(string kaynak, string hedef, SyncItem o)
         {
             try
             {
                 var d = Directory.CreateDirectory(hedef);
-                // Only ReadOnly, Hidden and System are carried over to the new folder. Failures
-                // are ignored.
+                // Only ReadOnly, Hidden and System are carried over to the new folder. A failure
+                // keeps the folder out of the base, so the next pass creates it again.
                 FileAttributes k = o.Attributes & (FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System);
                 if (k != 0) d.Attributes = d.Attributes | k;
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         // Hedefte eksik üst klasörleri oluşturur ve kaynaktaki öz bitlerini onlara taşır.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -60,6 +61,13 @@ namespace SelneVel.Tests
             Assert.Equal("c nas", File.ReadAllText(Arsiv(NasTarafi, "Cakisma", "c.txt")));
             Assert.False(File.Exists(Path.Combine(NasTarafi, "a.txt")));
             Assert.Equal("a", File.ReadAllText(Arsiv(NasTarafi, "Silinen", "a.txt")));
+
+            // alt cannot be listed on this computer: its unchanged copy on the NAS stays.
+            string alt = Path.Combine(_yerel, "alt");
+            using (Process p = Process.Start("chmod", "000 \"" + alt + "\"")) p.WaitForExit();
+            Hub.Calistir(exe, _home, "--klasor", "--yetkisiz", "--nas=" + _nas);
+            using (Process p = Process.Start("chmod", "755 \"" + alt + "\"")) p.WaitForExit();
+            Assert.Equal("b", File.ReadAllText(Path.Combine(NasTarafi, "alt", "b.txt")));
         }
 
         [Fact]

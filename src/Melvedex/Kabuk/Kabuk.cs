@@ -80,6 +80,10 @@ namespace Melvedex.Kabuk
             catch { /* log yazılamazsa sessizce geç */ }
         }
 
+        // Bytes are loaded once per name: a second copy of the same assembly would give its
+        // types a second identity.
+        static readonly System.Collections.Generic.Dictionary<string, Assembly> _derlemeler = new System.Collections.Generic.Dictionary<string, Assembly>();
+
         // WebView2 derlemelerini gömülü kaynaklardan yükleyen çözücüyü kurar.
         public static void DerlemeCozucuKur()
         {
@@ -105,14 +109,19 @@ namespace Melvedex.Kabuk
                     // Only the two WebView2 assemblies are served from resources; returning null
                     // for any other name lets the normal load failure happen.
                     if (ad != "Microsoft.Web.WebView2.Core" && ad != "Microsoft.Web.WebView2.WinForms") return null;
-                    using (Stream st = Assembly.GetExecutingAssembly().GetManifestResourceStream(ad + ".dll"))
+                    lock (_derlemeler)
                     {
-                        if (st == null) return null;
-                        // Stream.Read may return fewer bytes than asked, so the loop fills the
-                        // buffer until it is full or the stream ends.
-                        byte[] tampon = new byte[st.Length]; int okunan = 0; int n;
-                        while (okunan < tampon.Length && (n = st.Read(tampon, okunan, tampon.Length - okunan)) > 0) okunan += n;
-                        return Assembly.Load(tampon);
+                        Assembly yuklu;
+                        if (_derlemeler.TryGetValue(ad, out yuklu)) return yuklu;
+                        using (Stream st = Assembly.GetExecutingAssembly().GetManifestResourceStream(ad + ".dll"))
+                        {
+                            if (st == null) return null;
+                            // Stream.Read may return fewer bytes than asked, so the loop fills the
+                            // buffer until it is full or the stream ends.
+                            byte[] tampon = new byte[st.Length]; int okunan = 0; int n;
+                            while (okunan < tampon.Length && (n = st.Read(tampon, okunan, tampon.Length - okunan)) > 0) okunan += n;
+                            return _derlemeler[ad] = Assembly.Load(tampon);
+                        }
                     }
                 }
                 catch (Exception ex) { HataYaz("Derleme cozulemedi", ex); return null; }

@@ -307,8 +307,8 @@ namespace Melvedex.Kabuk
 
         /// <summary>
         /// Every close is cancelled until the page answers with "close-confirmed", which sets
-        /// _kapanabilir and closes again. Before the browser exists, or if the script call fails,
-        /// the window closes without asking.
+        /// _kapanabilir and closes again. Before the browser exists, if the page has no close
+        /// handler (or it fails), or if the script call fails, the window closes without asking.
         /// </summary>
         private async void Kapanirken(object s, FormClosingEventArgs e)
         {
@@ -319,7 +319,7 @@ namespace Melvedex.Kabuk
             e.Cancel = true;
             try
             {
-                await _web.CoreWebView2.ExecuteScriptAsync("window.pencereKapatIstegi && window.pencereKapatIstegi()");
+                if (await _web.CoreWebView2.ExecuteScriptAsync("!!window.pencereKapatIstegi && (window.pencereKapatIstegi(), true)") != "true") { _kapanabilir = true; Close(); }
             }
             catch { _kapanabilir = true; Close(); }
         }
